@@ -1,7 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
+using System.Reflection;
+using System.Resources;
 using Xunit;
 
 namespace TrefNext.Tests;
@@ -26,5 +27,15 @@ public class BuildTests {
         Assert.True(publish.ExitCode == 0, log);
         Assert.True(File.Exists(Path.Combine(output, "TrefNext.exe")));
         Assert.Empty(Directory.GetFiles(output, "*.dll"));
+    }
+
+    // Both windows and the install job read the icon through the pack URI TrefNext;component/trefnext.ico.
+    [Fact]
+    public void BuiltAssemblyHoldsTheIconResource() {
+        var assembly = Assembly.LoadFile(Path.Combine(AppContext.BaseDirectory, "TrefNext.dll"));
+        using var resources = new ResourceReader(assembly.GetManifestResourceStream("TrefNext.g.resources")!);
+        resources.GetResourceData("trefnext.ico", out _, out var data);
+        // A stream resource is stored behind a 4-byte length.
+        Assert.Equal(new byte[] { 0, 0, 1, 0 }, data[4..8]);
     }
 }
