@@ -125,10 +125,13 @@ public sealed class App : Application {
             // Every permission prompt, such as camera, location or notifications, is refused.
             web.CoreWebView2.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
             web.CoreWebView2.NavigationCompleted += (_, e) => {
-                // A failed load shows the status text again over the web view. A later successful
-                // navigation hides it.
+                // A failed load hides the web view, which would otherwise draw over the status text
+                // in the same Grid cell. A navigation cancelled by the filter above also ends here
+                // and leaves the page as it is. A later successful navigation shows it again.
+                if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                 status.Text = e.IsSuccess ? "" : "Geen verbinding. Controleer je internetverbinding en open TrefNext opnieuw.";
                 status.Visibility = e.IsSuccess ? Visibility.Collapsed : Visibility.Visible;
+                web.Visibility = e.IsSuccess ? Visibility.Visible : Visibility.Collapsed;
             };
             // Source is assigned only after the handlers are attached, so the first navigation is
             // already filtered.
