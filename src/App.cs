@@ -135,7 +135,7 @@ public sealed class App : Application {
             };
             // Source is assigned only after the handlers are attached, so the first navigation is
             // already filtered.
-            web.Source = new Uri("https://valnorex.nl/next/operator");
+            web.Source = new Uri(Origin + "/next/operator");
         }
         catch (WebView2RuntimeNotFoundException) {
             // Removing the web view lets the status text and button show, since the web view would
