@@ -114,7 +114,7 @@ public sealed class App : Application {
                 // Only this exact https host and path may load. Query strings and fragments are
                 // not checked, but any other page, host or scheme is cancelled, including links
                 // followed from within the page.
-                var allowed = Uri.TryCreate(e.Uri, UriKind.Absolute, out var value) && value.Scheme == "https" && value.Host == "valnorex.nl" && value.AbsolutePath == "/next/operator";
+                var allowed = Uri.TryCreate(e.Uri, UriKind.Absolute, out var uri) && uri.Scheme == "https" && uri.Host == "valnorex.nl" && uri.AbsolutePath == "/next/operator";
                 if (!allowed) e.Cancel = true;
             };
             web.CoreWebView2.NewWindowRequested += (_, e) => {
